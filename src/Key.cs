@@ -16,6 +16,8 @@ namespace Eltanix {
     public interface IDeviceKey {
         byte[] Spki { get; }                      // 91 Byte SubjectPublicKeyInfo
         byte[] Sign(byte[] data);                 // P-256/SHA-256, roh r||s
+        string Protection { get; }
+        void Delete();
     }
 
     public sealed class CngDeviceKey : IDeviceKey {

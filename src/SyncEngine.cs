@@ -8,7 +8,6 @@
  * progress in a journal so a later run can resume them, and deletions, pins and the final save
  * come after all decisions.
  */
-using Eltanix.Api;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -17,7 +17,7 @@ namespace Eltanix
 {
     public sealed class ServiceStatus
     {
-        public SyncState State;
+        public SyncState2 State;
         /// <summary>
         /// DateTime.MinValue means no pass has finished yet; later values are local time.
         /// </summary>
@@ -97,7 +97,7 @@ namespace Eltanix
             _engine.OnProgress += p => OnProgress?.Invoke(p);
             // Engine messages replace the status text only during a pass, so they never overwrite
             // a Paused, Offline or Error status.
-            _engine.OnStatus += s => { if (_status.State == SyncState.Syncing) Set(SyncState.Syncing, s); };
+            _engine.OnStatus += s => { if (_status.State == SyncState2.Syncing) Set(SyncState2.Syncing, s); };
             _status.Pending = _engine.PendingTransfers;
         }
 
@@ -160,7 +160,7 @@ namespace Eltanix
             // stops the current pass.
             _cfg.Paused = true; _cfg.Save(_cfgPath);
             _run?.Cancel();
-            Set(SyncState.Paused, "Pausiert – angefangene Übertragungen gehen später an derselben Stelle weiter");
+            Set(SyncState2.Paused, "Pausiert – angefangene Übertragungen gehen später an derselben Stelle weiter");
         }
         public void Resume()
         {
@@ -175,7 +175,7 @@ namespace Eltanix
             {
                 // While offline the wait grows with _backoff: 0 gives 5 s, then 10, 20 and 40 s,
                 // and from 4 on 5<<4 = 80 is capped to 60 s.
-                var idle = _status.State == SyncState.Offline
+                var idle = _status.State == SyncState2.Offline
                     ? TimeSpan.FromSeconds(Math.Min(60, 5 << Math.Min(_backoff, 4)))
                     : PollInterval;
                 try { await _wake.WaitAsync(idle, ct); } catch (OperationCanceledException) { break; }
@@ -184,10 +184,10 @@ namespace Eltanix
                 while (DateTime.UtcNow < _debounceUntil && !ct.IsCancellationRequested)
                     try { await Task.Delay(500, ct); } catch (OperationCanceledException) { break; }
                 if (ct.IsCancellationRequested) break;
-                if (_cfg.Paused) { Set(SyncState.Paused, "Pausiert"); continue; }
+                if (_cfg.Paused) { Set(SyncState2.Paused, "Pausiert"); continue; }
                 // The skip lasts until some Set call with a non-Error state clears ErrorCode, for
                 // example Pause.
-                if (_status.State == SyncState.Error && _status.ErrorCode != "") continue; // muss behoben werden
+                if (_status.State == SyncState2.Error && _status.ErrorCode != "") continue; // muss behoben werden
                 await RunAsync(ct);
             }
         }
@@ -199,7 +199,7 @@ namespace Eltanix
             _run = CancellationTokenSource.CreateLinkedTokenSource(stop);
             // Cleared before the pass, so any local event during the pass sets it again.
             _localDirty = false;
-            Set(SyncState.Syncing, _engine.PendingTransfers > 0 ? "Setze angefangene Übertragungen fort …" : "Gleiche ab …");
+            Set(SyncState2.Syncing, _engine.PendingTransfers > 0 ? "Setze angefangene Übertragungen fort …" : "Gleiche ab …");
             try
             {
                 var r = await _engine.RunOnceAsync(_run.Token);
@@ -209,14 +209,14 @@ namespace Eltanix
                 // A local event during the pass has already woken the loop; when none came but
                 // this pass changed something, one more pass is queued to pick up its effects.
                 if (r.Changed && !_localDirty) Wake(); // Änderungen, die während des Laufs passierten
-                Set(r.Changed ? SyncState.Synced : SyncState.Synced, r.Changed ? "Abgeglichen: " + r : "Alles aktuell");
+                Set(r.Changed ? SyncState2.Synced : SyncState2.Synced, r.Changed ? "Abgeglichen: " + r : "Alles aktuell");
             }
-            catch (OperationCanceledException) when (_cfg.Paused) { Set(SyncState.Paused, "Pausiert"); }
+            catch (OperationCanceledException) when (_cfg.Paused) { Set(SyncState2.Paused, "Pausiert"); }
             catch (OperationCanceledException) { }
             catch (OfflineException e) { GoOffline(e.Message); }
             catch (ApiException e) when (e.Retryable) { GoOffline(e.Status == 429 ? "Server bremst kurz" : "Server gerade nicht erreichbar (" + e.Status + ")"); }
             catch (FatalSyncException e) when (e.Code == "wipe") { await WipeAsync(); }
-            catch (FatalSyncException e) { _status.ErrorCode = e.Code; Log.Error(e.Message); Set(SyncState.Error, e.Message); OnFatal?.Invoke(e); }
+            catch (FatalSyncException e) { _status.ErrorCode = e.Code; Log.Error(e.Message); Set(SyncState2.Error, e.Message); OnFatal?.Invoke(e); }
             catch (Exception e) { Log.Error("Abgleich abgebrochen: " + e.Message); GoOffline("Fehler: " + e.Message); }
             finally { _status.Pending = _engine.PendingTransfers; _run.Dispose(); _run = null; }
         }
@@ -228,8 +228,8 @@ namespace Eltanix
             // s, and 60 s from the fifth failure on.
             var delay = Math.Min(60, 5 << Math.Min(_backoff - 1, 4));
             // The warning is logged only on the change into Offline, not on each retry.
-            if (_status.State != SyncState.Offline) Log.Warn(why + " – angefangene Übertragungen werden fortgesetzt, sobald die Verbindung wieder steht.");
-            Set(SyncState.Offline, why + " – neuer Versuch in " + delay + " s");
+            if (_status.State != SyncState2.Offline) Log.Warn(why + " – angefangene Übertragungen werden fortgesetzt, sobald die Verbindung wieder steht.");
+            Set(SyncState2.Offline, why + " – neuer Versuch in " + delay + " s");
         }
 
         private async Task WipeAsync()
@@ -238,21 +238,21 @@ namespace Eltanix
             int n = _engine.WipeLocalCopies();
             // Reporting the wipe to the server is best effort; a failure does not stop the local
             // deletion.
-            try { await _api.CallAsync("POST", "/api/sync/v1/wiped", Json.D()); } catch (Exception) { }
+            try { await _api.CallAsync("POST", "/api/sync/v1/wiped", Json.D(), CancellationToken.None); } catch (Exception) { }
             _key.Delete();
             foreach (var f in new[] { "state.json", "journal.json" })
                 try { File.Delete(Path.Combine(_dataDir, f)); } catch (Exception) { }
             try { File.Delete(_cfgPath); } catch (Exception) { }
             // This code keeps the loop skipping passes because the status stays Error.
             _status.ErrorCode = "wipe";
-            Set(SyncState.Error, "Fernlöschung ausgeführt: " + n + " Dateien und der Geräteschlüssel wurden entfernt.");
+            Set(SyncState2.Error, "Fernlöschung ausgeführt: " + n + " Dateien und der Geräteschlüssel wurden entfernt.");
             OnFatal?.Invoke(new FatalSyncException("wipe", _status.Message));
         }
 
-        private void Set(SyncState s, string msg)
+        private void Set(SyncState2 s, string msg)
         {
             _status.State = s; _status.Message = msg; _status.Pending = _engine.PendingTransfers;
-            if (s != SyncState.Error) _status.ErrorCode = "";
+            if (s != SyncState2.Error) _status.ErrorCode = "";
             // Exceptions from subscribers are swallowed so a broken handler cannot stop the loop.
             try { OnStatus?.Invoke(_status); } catch (Exception) { }
         }
@@ -261,7 +261,7 @@ namespace Eltanix
         {
             _cfg.KeepAllLocal = on; _cfg.Save(_cfgPath);
             if (_engine.Placeholders.Enabled)
-                try { _engine.Placeholders.SetPin(_cfg.LocalRoot, on ? PinState.Keep : PinState.Unspecified, true); }
+                try { _engine.Placeholders.SetPin(_cfg.LocalRoot, on ? PinState.Pinned : PinState.Unspecified, true); }
                 catch (Exception e) { Log.Warn("Anheften des Ordners: " + e.Message); }
             SyncNow();
         }
@@ -294,7 +294,7 @@ namespace Eltanix
                 bool dir = Directory.Exists(full);
                 // "keep" pins the item locally; any other command, including freeing space, pins
                 // it as online-only.
-                try { _engine.Placeholders.SetPin(full, cmd == "keep" ? PinState.Keep : PinState.Online, dir); }
+                try { _engine.Placeholders.SetPin(full, cmd == "keep" ? PinState.Pinned : PinState.Unpinned, dir); }
                 catch (Exception e) { Log.Warn(rel + ": " + e.Message); }
             }
             Log.Info((cmd == "online" ? "Nur online verfügbar: " : cmd == "keep" ? "Immer lokal verfügbar: " : "Speicherplatz freigeben: ") + (rel.Length == 0 ? "ganzer Ordner" : rel));
