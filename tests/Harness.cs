@@ -5,6 +5,10 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
+using Xunit;
+
+// Program.DataDir, Log.Written and the WinRT registry file are shared by all tests.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Eltanix.Tests {
     public sealed class TestServer : IDisposable {
