@@ -62,8 +62,8 @@ namespace Eltanix
         /// </summary>
         Dictionary<string, string> _sha;
         /// <summary>
-        /// Paths already settled during this run; the main loop skips them and everything beneath
-        /// them.
+        /// Paths already settled during this run, and folders that could not be listed; the main
+        /// loop skips them and everything beneath them.
         /// </summary>
         HashSet<string> _done;
         RunResult _res;
@@ -381,9 +381,11 @@ namespace Eltanix
                 try { entries = _ph.List(full); }
                 catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
                 {
-                    // An unreadable folder is skipped with a warning; its contents are then absent
-                    // from _local for this run.
-                    Log.Warn(rel + ": " + e.Message); continue;
+                    // An unreadable folder is skipped with a warning and marked done, so its
+                    // contents, absent from _local, are left alone this run; an unreadable root
+                    // ends the run.
+                    if (rel.Length == 0) throw;
+                    Log.Warn(rel + ": " + e.Message); _done?.Add(rel); continue;
                 }
                 foreach (ScanEntry e in entries)
                 {
@@ -530,7 +532,7 @@ namespace Eltanix
             foreach (KeyValuePair<string, Entry> kv in _state.Base)
             {
                 Entry e = kv.Value;
-                if (e.IsDir || _local.ContainsKey(kv.Key)) continue;
+                if (e.IsDir || _local.ContainsKey(kv.Key) || UnderDone(kv.Key)) continue;
                 RemoteItem r;
                 if (!_remote.TryGetValue(kv.Key, out r) || r.Etag != e.Etag) continue;
                 gone[e.Size + ":" + e.Sha256] = kv.Key;
@@ -601,7 +603,7 @@ namespace Eltanix
             {
                 Entry e = kv.Value;
                 RemoteItem r;
-                if (_local.ContainsKey(kv.Key) || !_remote.TryGetValue(kv.Key, out r) || r.Id != e.NodeId) continue;
+                if (_local.ContainsKey(kv.Key) || UnderDone(kv.Key) || !_remote.TryGetValue(kv.Key, out r) || r.Id != e.NodeId) continue;
                 if (!e.IsDir && r.Etag != e.Etag) continue;
                 gone[e.NodeId] = kv.Key;
             }

@@ -159,7 +159,7 @@ namespace Eltanix
             // The paused flag is saved to the config so it lasts across restarts; cancelling _run
             // stops the current pass.
             _cfg.Paused = true; _cfg.Save(_cfgPath);
-            _run?.Cancel();
+            try { _run?.Cancel(); } catch (ObjectDisposedException) { }
             Set(SyncState2.Paused, "Pausiert – angefangene Übertragungen gehen später an derselben Stelle weiter");
         }
         public void Resume()
@@ -173,10 +173,11 @@ namespace Eltanix
             var ct = _stop.Token;
             while (!ct.IsCancellationRequested)
             {
-                // While offline the wait grows with _backoff: 0 gives 5 s, then 10, 20 and 40 s,
-                // and from 4 on 5<<4 = 80 is capped to 60 s.
+                // While offline the wait grows with _backoff, as GoOffline announces it: the first
+                // failure gives 5 s, then 10, 20 and 40 s, and from the fifth on 5<<4 = 80 is
+                // capped to 60 s.
                 var idle = _status.State == SyncState2.Offline
-                    ? TimeSpan.FromSeconds(Math.Min(60, 5 << Math.Min(_backoff, 4)))
+                    ? TimeSpan.FromSeconds(Math.Min(60, 5 << Math.Min(Math.Max(_backoff - 1, 0), 4)))
                     : PollInterval;
                 try { await _wake.WaitAsync(idle, ct); } catch (OperationCanceledException) { break; }
                 // Polls in 500 ms steps because LocalChange can move the deadline again during the
@@ -197,6 +198,8 @@ namespace Eltanix
             // The linked source lets Pause cancel just this pass, while stopping the service
             // cancels it through the parent token.
             _run = CancellationTokenSource.CreateLinkedTokenSource(stop);
+            // A Pause that came after the loop's check found no _run to cancel.
+            if (_cfg.Paused) _run.Cancel();
             // Cleared before the pass, so any local event during the pass sets it again.
             _localDirty = false;
             Set(SyncState2.Syncing, _engine.PendingTransfers > 0 ? "Setze angefangene Übertragungen fort …" : "Gleiche ab …");

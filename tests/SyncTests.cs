@@ -47,6 +47,44 @@ namespace Eltanix.Tests {
         }
 
         [Fact]
+        public void FolderThatCannotBeReadIsNotDeletedOnTheServer() {
+            using (var srv = new TestServer()) {
+                var a = new Device(srv, "A"); var b = new Device(srv, "B");
+                Directory.CreateDirectory(a.P("X"));
+                File.WriteAllText(a.P("X/f.txt"), "bleibt");
+                a.Run();
+                using (var api = a.Api()) {
+                    var e = a.Engine(api);
+                    e.Placeholders = new LockedFolder(a.P("X"));
+                    Assert.Equal(0, e.RunOnceAsync(CancellationToken.None).GetAwaiter().GetResult().Deleted);
+                }
+                b.Run();
+                Assert.Equal("bleibt", File.ReadAllText(b.P("X/f.txt")));
+            }
+        }
+
+        /// <summary>Lists the disk as NoPlaceholders does, but one folder is locked.</summary>
+        sealed class LockedFolder : IPlaceholders {
+            readonly IPlaceholders _disk = new NoPlaceholders("aus");
+            readonly string _locked;
+            public LockedFolder(string locked) { _locked = locked; }
+            public bool Enabled => false;
+            public string Description => "gesperrt";
+            public List<ScanEntry> List(string dir) =>
+                dir == _locked ? throw new UnauthorizedAccessException("gesperrt") : _disk.List(dir);
+            public PhIdentity ReadIdentity(string full) => _disk.ReadIdentity(full);
+            public void CreateFile(string full, RemoteItem r) => _disk.CreateFile(full, r);
+            public void CreateDir(string full, RemoteItem r) => _disk.CreateDir(full, r);
+            public void Convert(string full, PhIdentity id, bool isDir) => _disk.Convert(full, id, isDir);
+            public void Update(string full, PhIdentity id, RemoteItem n) => _disk.Update(full, id, n);
+            public void Hydrate(string full, CancellationToken ct) => _disk.Hydrate(full, ct);
+            public bool Dehydrate(string full) => _disk.Dehydrate(full);
+            public void SetPin(string full, PinState pin, bool recurse) => _disk.SetPin(full, pin, recurse);
+            public void Revert(string full) => _disk.Revert(full);
+            public void Dispose() { }
+        }
+
+        [Fact]
         public void ConflictKeepsBothVersions() {
             using (var srv = new TestServer()) {
                 var a = new Device(srv, "A"); var b = new Device(srv, "B");

@@ -124,8 +124,9 @@ namespace Eltanix.Windows
         {
             if (IsDisposed) return;
             // BeginInvoke runs FillLog on the form's UI thread, whatever thread raised the event,
-            // without the caller waiting for it.
-            BeginInvoke(new Action(FillLog));
+            // without the caller waiting for it; before the window handle exists or while it is
+            // torn down, BeginInvoke throws and the entry waits for the next rebuild.
+            try { BeginInvoke(new Action(FillLog)); } catch (InvalidOperationException) { }
         }
 
         private void FillLog()
