@@ -248,7 +248,7 @@ namespace Eltanix
             _state.RemoteCache = _remote;
             _state.RootEtag = Json.S(Json.O(st, "root"), "etag", "");
             SaveState(true);
-            Status(_res.Changed ? "Abgeglichen (" + _res + ")" : "Alles aktuell");
+            Status(_res.Changed || _res.Skipped > 0 ? "Abgeglichen (" + _res + ")" : "Alles aktuell");
             return _res;
         }
 
@@ -328,6 +328,9 @@ namespace Eltanix
                     // share a key on both sides.
                     it.Name = Platform.Nfc(it.Name);
                     string p = Platform.Join(rel, it.Name);
+                    // Ignored names are left out here as in ScanLocal; otherwise such a file would
+                    // be fetched, then look deleted here and be deleted on the server.
+                    if (Platform.Ignored(it.Name)) continue;
                     if (!Platform.ValidLocalName(it.Name))
                     {
                         if (warned.Add(p)) Log.Warn("„" + p + "“ hat einen Namen, den Windows nicht erlaubt – wird nicht heruntergeladen.");
@@ -648,6 +651,8 @@ namespace Eltanix
                 // the server's answer and base takes its new etag.
                 Move(_remote, oldP, p);
                 Move(_state.Base, oldP, p);
+                // Candidates inside a moved folder now sit under its new path.
+                foreach (long k in gone.Keys.ToList()) if (Platform.IsUnder(gone[k], oldP)) gone[k] = p + gone[k].Substring(oldP.Length);
                 _remote[p] = neu;
                 Entry be = _state.Base[p];
                 be.Etag = neu.Etag;
@@ -1102,9 +1107,9 @@ namespace Eltanix
             }
             catch (ApiException e) when (e.Status == 507)
             {
-                // 507: uploads stop for this run and the job is dropped; returning true keeps the
-                // caller from retrying.
-                _quotaFull = true;
+                // 507: uploads stop for this run and the job is dropped and counted as skipped;
+                // returning true keeps the caller from retrying.
+                _quotaFull = true; _res.Skipped++;
                 Log.Error("Speicher voll – Uploads pausieren, bis wieder Platz ist.");
                 _journal.Uploads.Remove(p); _journal.Save(); return true;
             }

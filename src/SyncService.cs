@@ -212,7 +212,7 @@ namespace Eltanix
                 // A local event during the pass has already woken the loop; when none came but
                 // this pass changed something, one more pass is queued to pick up its effects.
                 if (r.Changed && !_localDirty) Wake(); // Änderungen, die während des Laufs passierten
-                Set(r.Changed ? SyncState2.Synced : SyncState2.Synced, r.Changed ? "Abgeglichen: " + r : "Alles aktuell");
+                Set(r.Changed ? SyncState2.Synced : SyncState2.Synced, r.Changed || r.Skipped > 0 ? "Abgeglichen: " + r : "Alles aktuell");
             }
             catch (OperationCanceledException) when (_cfg.Paused) { Set(SyncState2.Paused, "Pausiert"); }
             catch (OperationCanceledException) { }

@@ -112,6 +112,15 @@ namespace Eltanix.Tests {
                 File.WriteAllText(a.P("echt.txt"), "ja");
                 a.Run(); b.Run();
                 Assert.Equal(new[] { "echt.txt" }, Directory.GetFiles(b.Root).Select(Path.GetFileName).ToArray());
+                // Renamed on the server to an ignored name: it stays there.
+                using (var api = a.Api()) {
+                    Func<Dictionary<string, object>> echt = () => Json.A(api.CallAsync("GET", "/api/sync/v1/list?dir=" + a.Cfg.RootId, null, CancellationToken.None)
+                        .GetAwaiter().GetResult(), "items").Cast<Dictionary<string, object>>().SingleOrDefault(i => Json.S(i, "name").StartsWith("echt."));
+                    var n = echt();
+                    api.CallAsync("POST", "/api/sync/v1/move", Json.D("id", Json.L(n, "id"), "if_match", Json.S(n, "etag"), "name", "echt.tmp"), CancellationToken.None).GetAwaiter().GetResult();
+                    b.Run(); b.Run();
+                    Assert.Equal("echt.tmp", Json.S(echt(), "name"));
+                }
             }
         }
 
@@ -122,6 +131,7 @@ namespace Eltanix.Tests {
                 File.WriteAllText(a.P("gross.txt"), new string('x', 100));
                 var r = a.Run();
                 Assert.Equal(0, r.Uploaded);
+                Assert.Equal(1, r.Skipped);
                 Assert.Equal(10, r.Quota);
                 Assert.True(File.Exists(a.P("gross.txt")));
                 Assert.Equal("OK quota 1000", srv.Command("quota 1000"));
