@@ -51,6 +51,9 @@ namespace Eltanix {
                     cmd = "show";
                     Application.Run(app);
                     if (!app.Unpaired) return 0;
+                    // The old app's command thread still waits on the listener; a restart ends it.
+                    listener.Stop(); listener.Start();
+                    File.WriteAllText(PortFile, ((IPEndPoint)listener.LocalEndpoint).Port.ToString());
                 }
             } finally {
                 listener.Stop();
