@@ -33,13 +33,13 @@ namespace Eltanix {
             string cmd = args.Length >= 2 && ShellIntegration.Commands.Contains(args[0]) ? args[0] + "\t" + args[1] : "show";
             if (HandOff(cmd)) return 0;
             var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            File.WriteAllText(PortFile, ((IPEndPoint)listener.LocalEndpoint).Port.ToString());
 
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             try {
                 while (true) {
+                    listener.Start();
+                    File.WriteAllText(PortFile, ((IPEndPoint)listener.LocalEndpoint).Port.ToString());
                     var cfg = Config.Load(ConfigPath);
                     IDeviceKey key = string.IsNullOrEmpty(cfg.KeyId) ? null : OpenKey(false);
                     if (key == null) {
@@ -51,9 +51,9 @@ namespace Eltanix {
                     cmd = "show";
                     Application.Run(app);
                     if (!app.Unpaired) return 0;
-                    // The old app's command thread still waits on the listener; a restart ends it.
-                    listener.Stop(); listener.Start();
-                    File.WriteAllText(PortFile, ((IPEndPoint)listener.LocalEndpoint).Port.ToString());
+                    // The old app's command thread still waits on the listener; stopping it ends
+                    // that thread, and the next round starts the listener again.
+                    listener.Stop();
                 }
             } finally {
                 listener.Stop();
