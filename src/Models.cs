@@ -13,7 +13,7 @@ using System.Text;
 
 namespace Eltanix {
     /// <summary>Status of the sync service as the tray and the status window show it.</summary>
-    public enum SyncState2 { Syncing, Synced, Offline, Paused, Error }
+    public enum ServiceState { Syncing, Synced, Offline, Paused, Error }
 
     /// <summary>Pin state of a placeholder; the values are the native CF_PIN_STATE numbers.</summary>
     public enum PinState { Unspecified = 0, Pinned = 1, Unpinned = 2 }

@@ -17,7 +17,7 @@ namespace Eltanix
 {
     public sealed class ServiceStatus
     {
-        public SyncState2 State;
+        public ServiceState State;
         /// <summary>
         /// DateTime.MinValue means no pass has finished yet; later values are local time.
         /// </summary>
@@ -97,7 +97,7 @@ namespace Eltanix
             _engine.OnProgress += p => OnProgress?.Invoke(p);
             // Engine messages replace the status text only during a pass, so they never overwrite
             // a Paused, Offline or Error status.
-            _engine.OnStatus += s => { if (_status.State == SyncState2.Syncing) Set(SyncState2.Syncing, s); };
+            _engine.OnStatus += s => { if (_status.State == ServiceState.Syncing) Set(ServiceState.Syncing, s); };
             _status.Pending = _engine.PendingTransfers;
         }
 
@@ -160,7 +160,7 @@ namespace Eltanix
             // stops the current pass.
             _cfg.Paused = true; _cfg.Save(_cfgPath);
             try { _run?.Cancel(); } catch (ObjectDisposedException) { }
-            Set(SyncState2.Paused, "Pausiert – angefangene Übertragungen gehen später an derselben Stelle weiter");
+            Set(ServiceState.Paused, "Pausiert – angefangene Übertragungen gehen später an derselben Stelle weiter");
         }
         public void Resume()
         {
@@ -176,7 +176,7 @@ namespace Eltanix
                 // While offline the wait grows with _backoff, as GoOffline announces it: the first
                 // failure gives 5 s, then 10, 20 and 40 s, and from the fifth on 5<<4 = 80 is
                 // capped to 60 s.
-                var idle = _status.State == SyncState2.Offline
+                var idle = _status.State == ServiceState.Offline
                     ? TimeSpan.FromSeconds(Math.Min(60, 5 << Math.Min(Math.Max(_backoff - 1, 0), 4)))
                     : PollInterval;
                 try { await _wake.WaitAsync(idle, ct); } catch (OperationCanceledException) { break; }
@@ -185,10 +185,10 @@ namespace Eltanix
                 while (DateTime.UtcNow < _debounceUntil && !ct.IsCancellationRequested)
                     try { await Task.Delay(500, ct); } catch (OperationCanceledException) { break; }
                 if (ct.IsCancellationRequested) break;
-                if (_cfg.Paused) { Set(SyncState2.Paused, "Pausiert"); continue; }
+                if (_cfg.Paused) { Set(ServiceState.Paused, "Pausiert"); continue; }
                 // The skip lasts until some Set call with a non-Error state clears ErrorCode, for
                 // example Pause.
-                if (_status.State == SyncState2.Error && _status.ErrorCode != "") continue; // muss behoben werden
+                if (_status.State == ServiceState.Error && _status.ErrorCode != "") continue; // muss behoben werden
                 await RunAsync(ct);
             }
         }
@@ -202,7 +202,7 @@ namespace Eltanix
             if (_cfg.Paused) _run.Cancel();
             // Cleared before the pass, so any local event during the pass sets it again.
             _localDirty = false;
-            Set(SyncState2.Syncing, _engine.PendingTransfers > 0 ? "Setze angefangene Übertragungen fort …" : "Gleiche ab …");
+            Set(ServiceState.Syncing, _engine.PendingTransfers > 0 ? "Setze angefangene Übertragungen fort …" : "Gleiche ab …");
             try
             {
                 var r = await _engine.RunOnceAsync(_run.Token);
@@ -212,14 +212,14 @@ namespace Eltanix
                 // A local event during the pass has already woken the loop; when none came but
                 // this pass changed something, one more pass is queued to pick up its effects.
                 if (r.Changed && !_localDirty) Wake(); // Änderungen, die während des Laufs passierten
-                Set(r.Changed ? SyncState2.Synced : SyncState2.Synced, r.Changed || r.Skipped > 0 ? "Abgeglichen: " + r : "Alles aktuell");
+                Set(r.Changed ? ServiceState.Synced : ServiceState.Synced, r.Changed || r.Skipped > 0 ? "Abgeglichen: " + r : "Alles aktuell");
             }
-            catch (OperationCanceledException) when (_cfg.Paused) { Set(SyncState2.Paused, "Pausiert"); }
+            catch (OperationCanceledException) when (_cfg.Paused) { Set(ServiceState.Paused, "Pausiert"); }
             catch (OperationCanceledException) { }
             catch (OfflineException e) { GoOffline(e.Message); }
             catch (ApiException e) when (e.Retryable) { GoOffline(e.Status == 429 ? "Server bremst kurz" : "Server gerade nicht erreichbar (" + e.Status + ")"); }
             catch (FatalSyncException e) when (e.Code == "wipe") { await WipeAsync(); }
-            catch (FatalSyncException e) { _status.ErrorCode = e.Code; Log.Error(e.Message); Set(SyncState2.Error, e.Message); OnFatal?.Invoke(e); }
+            catch (FatalSyncException e) { _status.ErrorCode = e.Code; Log.Error(e.Message); Set(ServiceState.Error, e.Message); OnFatal?.Invoke(e); }
             catch (Exception e) { Log.Error("Abgleich abgebrochen: " + e.Message); GoOffline("Fehler: " + e.Message); }
             finally { _status.Pending = _engine.PendingTransfers; _run.Dispose(); _run = null; }
         }
@@ -231,8 +231,8 @@ namespace Eltanix
             // s, and 60 s from the fifth failure on.
             var delay = Math.Min(60, 5 << Math.Min(_backoff - 1, 4));
             // The warning is logged only on the change into Offline, not on each retry.
-            if (_status.State != SyncState2.Offline) Log.Warn(why + " – angefangene Übertragungen werden fortgesetzt, sobald die Verbindung wieder steht.");
-            Set(SyncState2.Offline, why + " – neuer Versuch in " + delay + " s");
+            if (_status.State != ServiceState.Offline) Log.Warn(why + " – angefangene Übertragungen werden fortgesetzt, sobald die Verbindung wieder steht.");
+            Set(ServiceState.Offline, why + " – neuer Versuch in " + delay + " s");
         }
 
         private async Task WipeAsync()
@@ -248,14 +248,14 @@ namespace Eltanix
             try { File.Delete(_cfgPath); } catch (Exception) { }
             // This code keeps the loop skipping passes because the status stays Error.
             _status.ErrorCode = "wipe";
-            Set(SyncState2.Error, "Fernlöschung ausgeführt: " + n + " Dateien und der Geräteschlüssel wurden entfernt.");
+            Set(ServiceState.Error, "Fernlöschung ausgeführt: " + n + " Dateien und der Geräteschlüssel wurden entfernt.");
             OnFatal?.Invoke(new FatalSyncException("wipe", _status.Message));
         }
 
-        private void Set(SyncState2 s, string msg)
+        private void Set(ServiceState s, string msg)
         {
             _status.State = s; _status.Message = msg; _status.Pending = _engine.PendingTransfers;
-            if (s != SyncState2.Error) _status.ErrorCode = "";
+            if (s != ServiceState.Error) _status.ErrorCode = "";
             // Exceptions from subscribers are swallowed so a broken handler cannot stop the loop.
             try { OnStatus?.Invoke(_status); } catch (Exception) { }
         }

@@ -18,7 +18,7 @@ namespace Eltanix.Tests {
                     svc.Start();
                     Tray.Until(() => fatal != null, "kein Abbruch");
                     Assert.Equal("tls_pin", fatal.Code);
-                    Assert.Equal(SyncState2.Error, svc.Status.State);
+                    Assert.Equal(ServiceState.Error, svc.Status.State);
                 }
             }
         }

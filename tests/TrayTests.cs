@@ -41,7 +41,7 @@ namespace Eltanix.Tests {
             throw new TimeoutException(what);
         }
 
-        public void Synced() => Until(() => App.Service.Status.State == SyncState2.Synced && App.Service.Status.LastSync != DateTime.MinValue, "kein Abgleich");
+        public void Synced() => Until(() => App.Service.Status.State == ServiceState.Synced && App.Service.Status.LastSync != DateTime.MinValue, "kein Abgleich");
 
         public void Dispose() {
             if (_t.IsAlive) try { On(a => { a.ExitThread(); return 0; }); } catch (Exception) { }

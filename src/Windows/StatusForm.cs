@@ -147,8 +147,8 @@ namespace Eltanix.Windows
             _state.Text = s.Message + (s.LastSync == default ? "" : "   (zuletzt " + s.LastSync.ToString("HH:mm") + ")");
             // Errors show in red, offline in amber, and every other state in the normal text
             // colour.
-            _state.ForeColor = s.State == SyncState2.Error ? Color.FromArgb(185, 28, 28)
-                             : s.State == SyncState2.Offline ? Color.FromArgb(180, 83, 9) : SystemColors.ControlText;
+            _state.ForeColor = s.State == ServiceState.Error ? Color.FromArgb(185, 28, 28)
+                             : s.State == ServiceState.Offline ? Color.FromArgb(180, 83, 9) : SystemColors.ControlText;
             // Example: Used 3000 of Quota 12000 gives 25 percent, and use above the quota clamps
             // to 100. With no positive quota, only usage is shown and the bar empties; a negative
             // Used leaves both controls as they were.

@@ -91,7 +91,7 @@ namespace Eltanix.Windows
 
         private void ShowState(ServiceStatus s)
         {
-            if (s.State != SyncState2.Syncing) LastProgress = null;
+            if (s.State != ServiceState.Syncing) LastProgress = null;
             var t = "Eltanix – " + s.Message;
             _icon.Text = t.Length > 63 ? t.Substring(0, 62) + "…" : t;
             _pause.Text = _cfg.Paused ? "Fortsetzen" : "Pausieren";
