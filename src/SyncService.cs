@@ -212,7 +212,7 @@ namespace Eltanix
                 // A local event during the pass has already woken the loop; when none came but
                 // this pass changed something, one more pass is queued to pick up its effects.
                 if (r.Changed && !_localDirty) Wake(); // Änderungen, die während des Laufs passierten
-                Set(r.Changed ? ServiceState.Synced : ServiceState.Synced, r.Changed || r.Skipped > 0 ? "Abgeglichen: " + r : "Alles aktuell");
+                Set(ServiceState.Synced, r.Changed || r.Skipped > 0 ? "Abgeglichen: " + r : "Alles aktuell");
             }
             catch (OperationCanceledException) when (_cfg.Paused) { Set(ServiceState.Paused, "Pausiert"); }
             catch (OperationCanceledException) { }
