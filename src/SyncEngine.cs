@@ -907,9 +907,9 @@ namespace Eltanix
             if (parent == 0) { _res.Skipped++; return; }
             // A real etag (neither empty nor "-") means the upload replaces that server node, so
             // that node's update right is checked; otherwise the folder's create right is checked.
-            bool creating = ifMatch.Length > 0 && ifMatch != "-";
-            if ((!creating && (RemotePerms(dir) & PermCreate) == 0) ||
-                (creating && _remote.TryGetValue(p, out RemoteItem existing) && (existing.Perms & PermUpdate) == 0))
+            bool replacing = ifMatch.Length > 0 && ifMatch != "-";
+            if ((!replacing && (RemotePerms(dir) & PermCreate) == 0) ||
+                (replacing && _remote.TryGetValue(p, out RemoteItem existing) && (existing.Perms & PermUpdate) == 0))
             { Log.Warn("„" + p + "“: nur lesend geteilt – Änderung bleibt hier."); _res.Skipped++; return; }
             string local = Platform.ToLocal(_root, p);
 
