@@ -94,7 +94,7 @@ namespace Eltanix.Tests {
                 var d = new Device(srv);
                 using (var t = new Tray(d)) {
                     t.Synced();
-                    t.On(a => { a.Repair(); return 0; });
+                    t.On(a => { a.Unpair(); return 0; });
                     Tray.Until(() => t.App.Unpaired, "nicht entkoppelt");
                 }
                 Assert.False(File.Exists(Path.Combine(d.DataDir, "device.key")));

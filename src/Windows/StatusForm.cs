@@ -98,9 +98,9 @@ namespace Eltanix.Windows
                 if (MessageBox.Show(this,
                         "Dieses Gerät von Eltanix trennen? Der Geräteschlüssel wird gelöscht. Geladene Dateien bleiben im Ordner; Dateien „nur online“ werden hier entfernt – auf dem Server bleiben sie natürlich.\n\nDanach kannst du neu koppeln.",
                         "Entkoppeln", MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK) return;
-                // The window closes before Repair runs.
+                // The window closes before Unpair runs.
                 Close();
-                _app.Repair();
+                _app.Unpair();
             };
 
             Controls.AddRange(new Control[] { who, server, folder, _state, _quotaText, _quota, _transfer, _progress, vfs, keep, retry, logt, _log, auto, diag, sync, logFile, detach });

@@ -2,7 +2,7 @@
  * The tray application: icon and menu, the sync service with its callbacks, the Explorer verbs
  * that a second start hands over through the loopback port, and the actions of the status
  * window. Service events arrive on worker threads and are moved to the UI thread through a hidden
- * control. Repair unpairs the device and ends the message loop, so Program pairs again.
+ * control. Unpair removes the pairing and ends the message loop, so Program pairs again.
  */
 using System;
 using System.Collections.Generic;
@@ -37,7 +37,7 @@ namespace Eltanix.Windows
         private SyncService _svc;
         private StatusForm _form;
 
-        /// <summary>Set by Repair: the device is no longer paired when the loop ends.</summary>
+        /// <summary>Set by Unpair: the device is no longer paired when the loop ends.</summary>
         public bool Unpaired { get; private set; }
         public SyncService Service => _svc;
 
@@ -201,7 +201,7 @@ namespace Eltanix.Windows
 
         /// <summary>Unpairs: stops sync, removes placeholders, deletes the key and the pairing,
         /// then ends the loop so the next start pairs again.</summary>
-        public void Repair()
+        public void Unpair()
         {
             int n = _svc.StopAndRemovePlaceholders();
             _svc.Dispose();
