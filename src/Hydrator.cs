@@ -46,7 +46,7 @@ namespace Eltanix {
                 catch (ApiException e) { throw new HydrateException("server", "Server: " + e.Message, e); }
                 if (info.Status == 416 || (info.Etag.Length > 0 && info.Etag != id.Etag)) Outdated("Datei wurde auf dem Server geändert");
                 if (info.Status != 206 && !(info.Status == 200 && offset == 0)) throw new HydrateException("server", "Unerwartete Antwort (" + info.Status + ")");
-                if (outp.Position2 != end) throw new HydrateException("offline", "Übertragung unvollständig");
+                if (outp.Position != end) throw new HydrateException("offline", "Übertragung unvollständig");
                 if (whole) {
                     sha.TransformFinalBlock(new byte[0], 0, 0);
                     if (Crypto.Hex(sha.Hash) != id.Sha256.ToLowerInvariant())
@@ -69,12 +69,12 @@ namespace Eltanix {
             private byte[] _buf = new byte[Block], _held;
             private int _n, _heldN;
             private long _at, _heldAt;
-            public long Position2;
-            public Sink(Action<byte[], long, long> sink, long at, HashAlgorithm sha) { _sink = sink; _at = at; _sha = sha; Position2 = at; }
+            private long _position;
+            public Sink(Action<byte[], long, long> sink, long at, HashAlgorithm sha) { _sink = sink; _at = at; _sha = sha; _position = at; }
 
             public override void Write(byte[] b, int off, int count) {
                 _sha?.TransformBlock(b, off, count, null, 0);
-                Position2 += count;
+                _position += count;
                 while (count > 0) {
                     int c = Math.Min(count, Block - _n);
                     Buffer.BlockCopy(b, off, _buf, _n, c);
@@ -93,8 +93,8 @@ namespace Eltanix {
             public override bool CanRead => false;
             public override bool CanSeek => false;
             public override bool CanWrite => true;
-            public override long Length => Position2;
-            public override long Position { get => Position2; set => throw new NotSupportedException(); }
+            public override long Length => _position;
+            public override long Position { get => _position; set => throw new NotSupportedException(); }
             public override void Flush() { }
             public override int Read(byte[] b, int o, int c) { throw new NotSupportedException(); }
             public override long Seek(long o, SeekOrigin s) { throw new NotSupportedException(); }
