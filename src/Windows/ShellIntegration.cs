@@ -116,7 +116,7 @@ namespace Eltanix.Windows
             }
 
             // The handler is written before the NameSpace entry that points at it.
-            using (var k = Registry.CurrentUser.CreateSubKey(@"Software\Classes\CLSID\" + clsid))
+            using (var k = Registry.CurrentUser.CreateSubKey(Classes + @"CLSID\" + clsid))
             {
                 k.SetValue("", "Eltanix");
                 k.SetValue("System.IsPinnedToNameSpaceTree", 1, RegistryValueKind.DWord);
@@ -159,7 +159,7 @@ namespace Eltanix.Windows
             var clsid = Clsid(syncRootId);
             // Each delete has its own try, so one failure does not stop the others, and passing
             // false keeps a missing key from throwing.
-            try { Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\CLSID\" + clsid, false); } catch (Exception) { }
+            try { Registry.CurrentUser.DeleteSubKeyTree(Classes + @"CLSID\" + clsid, false); } catch (Exception) { }
             try { Registry.CurrentUser.DeleteSubKeyTree(NameSpace + clsid, false); } catch (Exception) { }
             try
             {
@@ -170,7 +170,7 @@ namespace Eltanix.Windows
 
         public static void Unregister(string syncRootId)
         {
-            foreach (var s in new[] { @"*\shell\Eltanix", @"Directory\shell\Eltanix", @"Eltanix.ContextMenu" })
+            foreach (var s in new[] { @"*\shell\Eltanix", @"Directory\shell\Eltanix", MenuKey })
                 try { Registry.CurrentUser.DeleteSubKeyTree(Classes + s, false); } catch (Exception) { }
             // With a null id, only the context-menu keys are removed.
             if (syncRootId != null) RemoveNavigationPane(syncRootId);
