@@ -6,7 +6,6 @@
  * that holds it.
  */
 using System;
-using System.IO;
 using System.Security.Cryptography;
 
 namespace Eltanix {
@@ -22,13 +21,13 @@ namespace Eltanix {
 
     public sealed class CngDeviceKey : IDeviceKey {
         public const string TpmProvider = "Microsoft Platform Crypto Provider";
-        private readonly System.Security.Cryptography.CngKey _key;
+        private readonly CngKey _key;
         public byte[] Spki { get; }
         /// <summary>Für Diagnose/Kopplungshinweis: echter TPM-Schlüssel oder Software?</summary>
         public string Protection { get; }
         public bool HardwareBacked { get; }
 
-        private CngDeviceKey(System.Security.Cryptography.CngKey key, bool tpm) {
+        private CngDeviceKey(CngKey key, bool tpm) {
             _key = key; HardwareBacked = tpm;
             Protection = tpm ? "TPM (Hardware)" : "Software (Windows-Schlüsselspeicher, DPAPI)";
             // ECC-Public-Blob: Magic(4) | Länge(4) | X(32) | Y(32)
@@ -52,32 +51,32 @@ namespace Eltanix {
             // reflects the provider the key was actually found or created in.
             var tpm = new CngProvider(TpmProvider);
             if (Exists(name, tpm))
-                return new CngDeviceKey(System.Security.Cryptography.CngKey.Open(name, tpm), true);
+                return new CngDeviceKey(CngKey.Open(name, tpm), true);
             if (Exists(name, CngProvider.MicrosoftSoftwareKeyStorageProvider))
-                return new CngDeviceKey(System.Security.Cryptography.CngKey.Open(name, CngProvider.MicrosoftSoftwareKeyStorageProvider), false);
+                return new CngDeviceKey(CngKey.Open(name, CngProvider.MicrosoftSoftwareKeyStorageProvider), false);
             if (!create) return null;
             // Creation tries the TPM first. Any CryptographicException there falls back to the
             // software provider with the same non-exportable, signing-only settings.
             try {
                 var p = new CngKeyCreationParameters {
                     Provider = tpm,
-                    ExportPolicy = System.Security.Cryptography.CngExportPolicies.None,
-                    KeyUsage = System.Security.Cryptography.CngKeyUsages.Signing
+                    ExportPolicy = CngExportPolicies.None,
+                    KeyUsage = CngKeyUsages.Signing
                 };
-                return new CngDeviceKey(System.Security.Cryptography.CngKey.Create(CngAlgorithm.ECDsaP256, name, p), true);
+                return new CngDeviceKey(CngKey.Create(CngAlgorithm.ECDsaP256, name, p), true);
             } catch (CryptographicException) {
                 var p = new CngKeyCreationParameters {
                     Provider = CngProvider.MicrosoftSoftwareKeyStorageProvider,
-                    ExportPolicy = System.Security.Cryptography.CngExportPolicies.None,
-                    KeyUsage = System.Security.Cryptography.CngKeyUsages.Signing
+                    ExportPolicy = CngExportPolicies.None,
+                    KeyUsage = CngKeyUsages.Signing
                 };
-                return new CngDeviceKey(System.Security.Cryptography.CngKey.Create(CngAlgorithm.ECDsaP256, name, p), false);
+                return new CngDeviceKey(CngKey.Create(CngAlgorithm.ECDsaP256, name, p), false);
             }
         }
 
         // Ein nicht verfügbarer Provider (z. B. kein TPM) gilt als "Schlüssel nicht vorhanden".
         private static bool Exists(string name, CngProvider p) {
-            try { return System.Security.Cryptography.CngKey.Exists(name, p); } catch (CryptographicException) { return false; }
+            try { return CngKey.Exists(name, p); } catch (CryptographicException) { return false; }
         }
 
         public byte[] Sign(byte[] data) {
