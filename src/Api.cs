@@ -12,6 +12,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Net.Security;
+using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
@@ -123,14 +126,13 @@ namespace Eltanix {
         /// build 20348 or later; otherwise only TLS 1.2 is offered. Net calls this again to decide
         /// whether a failed handshake deserves the TLS 1.3 hint.
         /// </summary>
-        private static System.Security.Authentication.SslProtocols TlsVersions() {
-            if (!Platform.IsWindows) return System.Security.Authentication.SslProtocols.Tls12
-                  | System.Security.Authentication.SslProtocols.Tls13;
+        private static SslProtocols TlsVersions() {
+            if (!Platform.IsWindows) return SslProtocols.Tls12 | SslProtocols.Tls13;
             var v = Environment.OSVersion.Version;
             // SChannel beherrscht TLS 1.3 erst ab Build 20348.
             return v.Major >= 10 && v.Build >= 20348
-                ? System.Security.Authentication.SslProtocols.Tls12 | System.Security.Authentication.SslProtocols.Tls13
-                : System.Security.Authentication.SslProtocols.Tls12;
+                ? SslProtocols.Tls12 | SslProtocols.Tls13
+                : SslProtocols.Tls12;
         }
 
         /// <summary>
@@ -138,9 +140,9 @@ namespace Eltanix {
         /// test flag is set. Otherwise the SPKI pin is computed. An empty Pin accepts the
         /// certificate, while a stored Pin must match ordinally or the handshake fails.
         /// </summary>
-        private bool Validate(HttpRequestMessage req, X509Certificate2 cert, X509Chain chain, System.Net.Security.SslPolicyErrors errors) {
+        private bool Validate(HttpRequestMessage req, X509Certificate2 cert, X509Chain chain, SslPolicyErrors errors) {
             if (cert == null) return false;
-            if (errors != System.Net.Security.SslPolicyErrors.None && !_insecure) return false;
+            if (errors != SslPolicyErrors.None && !_insecure) return false;
             var p = Crypto.PinOfCertificate(cert.RawData);
             // This is recorded before the comparison, so SeenPin also holds the presented pin when
             // a mismatch rejects the handshake.
@@ -179,7 +181,7 @@ namespace Eltanix {
             // equal to the body on the wire. A null body sends no content at all.
             if (body != null) {
                 req.Content = new ByteArrayContent(body);
-                req.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
+                req.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
             }
             return req;
         }
@@ -239,7 +241,7 @@ namespace Eltanix {
             if (PinMismatch) return new ApiException(495, "tls_pin", "Der Server zeigt einen anderen Schlüssel als bei der Kopplung. Verbindung abgelehnt.");
             // Handshake gescheitert, bevor ein Zertifikat zu sehen war, und lokal
             // fehlt TLS 1.3: vermutlich verlangt der Server nur TLS 1.3.
-            if (SeenPin.Length == 0 && (TlsVersions() & System.Security.Authentication.SslProtocols.Tls13) == 0
+            if (SeenPin.Length == 0 && (TlsVersions() & SslProtocols.Tls13) == 0
                 && HasTlsFailure(e))
                 return new OfflineException("Keine sichere Verbindung möglich: Der Server erlaubt vermutlich nur TLS 1.3, das diese Windows-Version nicht beherrscht. Der Betreiber kann TLS 1.2 zusätzlich erlauben (TLS-Profil „intermediate“, Standard).", e);
             return new OfflineException("Keine Verbindung zum Server: " + Root(e).Message, e);
@@ -251,7 +253,7 @@ namespace Eltanix {
         /// </summary>
         private static bool HasTlsFailure(Exception e) {
             for (; e != null; e = e.InnerException) {
-                if (e is System.Security.Authentication.AuthenticationException) return true;
+                if (e is AuthenticationException) return true;
                 var we = e as WebException;
                 if (we != null && we.Status == WebExceptionStatus.SecureChannelFailure) return true;
             }
@@ -314,7 +316,7 @@ namespace Eltanix {
                     try { idle.CancelAfter(sent >= len ? TimeSpan.FromTicks(ChunkIdle.Ticks * 2) : ChunkIdle); } catch (ObjectDisposedException) {}
                     progress?.Invoke(sent);
                 });
-                req.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/octet-stream");
+                req.Content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
                 // A stall cancels the linked token while ct stays uncancelled, so the filter
                 // catches it. The idle check then picks the stall message before the generic Net
                 // translation.
@@ -375,8 +377,8 @@ namespace Eltanix {
                 // With an end bound, offset 1000 and endExclusive 2000 send "bytes=1000-1999".
                 // Without one, offset 1000 sends "bytes=1000-". Offset 0 with no usable end sends
                 // no Range and requests the whole file.
-                if (endExclusive > offset) req.Headers.Range = new System.Net.Http.Headers.RangeHeaderValue(offset, endExclusive - 1);
-                else if (offset > 0) req.Headers.Range = new System.Net.Http.Headers.RangeHeaderValue(offset, null);
+                if (endExclusive > offset) req.Headers.Range = new RangeHeaderValue(offset, endExclusive - 1);
+                else if (offset > 0) req.Headers.Range = new RangeHeaderValue(offset, null);
                 // This 60 s deadline covers only SendAsync up to the response headers. Body reads
                 // use the separate idle source further down.
                 cts.CancelAfter(TimeSpan.FromSeconds(60));
