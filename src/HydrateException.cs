@@ -3,8 +3,6 @@
  * alongside the message for callers to branch on.
  */
 using System;
-using System.Security.Cryptography;
-using System.Security.Principal;
 
 namespace Eltanix {
     /// <summary>Fehler beim Bereitstellen einer Datei, mit maschinenlesbarem Code.</summary>
