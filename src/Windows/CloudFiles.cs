@@ -9,7 +9,6 @@
  * from CfOpenFileWithOplock that is closed when the call ends.
  */
 namespace Eltanix.Windows;
-using System.Runtime.CompilerServices;
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
@@ -266,7 +265,7 @@ internal sealed class CloudFiles : IPlaceholders, IDisposable
         var e = new System.Collections.Generic.List<ScanEntry>();
         IntPtr d = Marshal.AllocHGlobal(1024);
         try {
-            IntPtr h = FindFirstFileExW(Long(Path.Combine(dir, "*")), 1 /*IdExtdInfo*/, d, 0, IntPtr.Zero, 2 /*LargeFetch*/);
+            IntPtr h = FindFirstFileExW(Long(Path.Combine(dir, "*")), 1 /*FindExInfoBasic*/, d, 0, IntPtr.Zero, 2 /*LargeFetch*/);
             // Two error codes give an empty list; any other failure throws.
             if (h == (IntPtr)(-1)) { int err = Marshal.GetLastWin32Error(); if (err==2||err==18) return e; throw new IOException(dir+": Fehler "+err); }
             try { do {
