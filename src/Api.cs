@@ -405,7 +405,7 @@ namespace Eltanix {
                         Status = st,
                         Etag = CleanEtag(Header(resp, "ETag")),
                         Start = st == 206 ? (resp.Content.Headers.ContentRange?.From ?? -1) : 0,
-                        Sha256 = (Header(resp, "X-FD-SHA256")).ToLowerInvariant()
+                        Sha256 = Header(resp, "X-FD-SHA256").ToLowerInvariant()
                     };
                     // Example: a 206 with "Content-Range: bytes 1000-1999/5000" gives Start 1000
                     // and Total 5000, while a 200 takes its Total from Content-Length.
