@@ -64,8 +64,8 @@ namespace Eltanix {
                     }
                     sb.Append('}'); break;
                 case IEnumerable list:
-                    sb.Append('['); bool f1 = true;
-                    foreach (var x in list) { if (!f1) sb.Append(','); f1 = false; W(sb, x); }
+                    sb.Append('['); bool firstItem = true;
+                    foreach (var x in list) { if (!firstItem) sb.Append(','); firstItem = false; W(sb, x); }
                     sb.Append(']'); break;
                 default: sb.Append(Convert.ToString(v, CultureInfo.InvariantCulture)); break;
             }
