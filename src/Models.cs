@@ -190,10 +190,10 @@ namespace Eltanix {
         }
 
         public void Save() {
-            var ups = Uploads.Values.Select(u => (object)Json.D("path", u.Path, "parent", u.Parent, "size", u.Size,
+            var ups = Uploads.Values.Select(u => Json.D("path", u.Path, "parent", u.Parent, "size", u.Size,
                 "mtime_ticks", u.MtimeTicks, "sha256", u.Sha256, "if_match", u.IfMatch, "upload_id", u.UploadId,
                 "token", u.Token, "blob_id", u.BlobId, "chunk_size", u.ChunkSize, "chunk_count", u.ChunkCount, "next", u.Next)).ToList();
-            var downs = Downloads.Values.Select(w => (object)Json.D("path", w.Path, "id", w.NodeId, "etag", w.Etag,
+            var downs = Downloads.Values.Select(w => Json.D("path", w.Path, "id", w.NodeId, "etag", w.Etag,
                 "sha256", w.Sha256, "size", w.Size, "mtime", w.Mtime)).ToList();
             Config.Write(_path, Json.Write(Json.D("uploads", ups, "downloads", downs)));
         }
