@@ -58,14 +58,14 @@ namespace Eltanix {
             Write(path, text);
         }
 
-        /// <summary>Writes the file through a temporary file beside it, so a crash keeps the old one.</summary>
         private static readonly object WriteLock = new object();
+        /// <summary>Writes the file through a temporary file beside it, so a crash keeps the old one.</summary>
         internal static void Write(string path, string text) {
             lock (WriteLock) {
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
-            var tmp = path + ".tmp";
-            File.WriteAllText(tmp, text, new UTF8Encoding(false));
-            if (File.Exists(path)) File.Replace(tmp, path, null); else File.Move(tmp, path);
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
+                var tmp = path + ".tmp";
+                File.WriteAllText(tmp, text, new UTF8Encoding(false));
+                if (File.Exists(path)) File.Replace(tmp, path, null); else File.Move(tmp, path);
             }
         }
     }
